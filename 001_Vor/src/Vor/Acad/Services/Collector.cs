@@ -34,7 +34,7 @@ internal static partial class Collector
             if (hidden.Contains(e.LayerId)) continue;
             res.Scanned++;
             try { Visit(e, tr, o, res, nestedCache); }
-            catch (ac.Runtime.Exception) { }
+            catch (Autodesk.AutoCAD.Runtime.Exception) { }
         }
         tr.Commit();
         return res;
@@ -69,7 +69,7 @@ internal static partial class Collector
                 double ra;
                 var badArea = false;
                 try { ra = reg.Area; }
-                catch (ac.Runtime.Exception) { ra = 0; badArea = true; }
+                catch (Autodesk.AutoCAD.Runtime.Exception) { ra = 0; badArea = true; }
                 t.AddArea(layer, ra, badArea);
                 res.Note(SourceKind.Area, layer, e.ObjectId, badArea);
                 break;
@@ -81,7 +81,7 @@ internal static partial class Collector
                     double a;
                     var bad = false;
                     try { a = c.Area; }
-                    catch (ac.Runtime.Exception) { a = 0; bad = true; }
+                    catch (Autodesk.AutoCAD.Runtime.Exception) { a = 0; bad = true; }
                     // Only lightweight polylines are checked for self-intersection, and only when
                     // their area was read.
                     if (c is ac.Polyline pl && !bad) bad = SelfIntersects(pl);
@@ -95,7 +95,7 @@ internal static partial class Collector
                 {
                     len = c.GetDistanceAtParameter(c.EndParam) - c.GetDistanceAtParameter(c.StartParam);
                 }
-                catch (ac.Runtime.Exception) { break; }
+                catch (Autodesk.AutoCAD.Runtime.Exception) { break; }
                 // Curves whose length can't be measured or is not positive are left out of
                 // lengths.
                 if (len <= 0) break;
@@ -117,7 +117,7 @@ internal static partial class Collector
             var a = h.Area;
             if (a > 0) return a;
         }
-        catch (ac.Runtime.Exception) { }
+        catch (Autodesk.AutoCAD.Runtime.Exception) { }
         try
         {
             double outer = 0, holes = 0;
@@ -130,7 +130,7 @@ internal static partial class Collector
             }
             return Math.Max(0, outer - holes);
         }
-        catch (ac.Runtime.Exception) { return 0; }
+        catch (Autodesk.AutoCAD.Runtime.Exception) { return 0; }
     }
 
     /// <summary>
@@ -211,7 +211,7 @@ internal static partial class Collector
         {
             return c.Closed || c.StartPoint.DistanceTo(c.EndPoint) <= 1e-6;
         }
-        catch (ac.Runtime.Exception) { return false; }
+        catch (Autodesk.AutoCAD.Runtime.Exception) { return false; }
     }
 
     private static double Gap(ac.Polyline pl)
@@ -223,7 +223,7 @@ internal static partial class Collector
             // example, a diagonal of 10000 gives 1e-5.
             return Math.Max(1e-6, ex.MinPoint.DistanceTo(ex.MaxPoint) * 1e-9);
         }
-        catch (ac.Runtime.Exception) { return 1e-6; }
+        catch (Autodesk.AutoCAD.Runtime.Exception) { return 1e-6; }
     }
 
     /// <summary>
@@ -245,7 +245,7 @@ internal static partial class Collector
                 var pm = pl.GetPointAtParameter(i + 0.5);
                 poly.Add((pm.X, pm.Y));
             }
-            catch (ac.Runtime.Exception) { }
+            catch (Autodesk.AutoCAD.Runtime.Exception) { }
         }
         // An open polyline that reaches here ends on its start point, and dropping that last point
         // avoids a zero-length closing edge.
@@ -329,7 +329,7 @@ internal static partial class Collector
                 tr.GetObject(br.DynamicBlockTableRecord, ac.OpenMode.ForRead) is ac.BlockTableRecord anon)
                 return anon.Name;
         }
-        catch (ac.Runtime.Exception) { }
+        catch (Autodesk.AutoCAD.Runtime.Exception) { }
         return br.Name;
     }
 
@@ -347,7 +347,7 @@ internal static partial class Collector
                 props[BlockProps.Attribute(a.Tag)] = (val ?? "").Trim();
             }
         }
-        catch (ac.Runtime.Exception) { }
+        catch (Autodesk.AutoCAD.Runtime.Exception) { }
         if (br.IsDynamicBlock)
         {
             try
@@ -360,7 +360,7 @@ internal static partial class Collector
                     if (d.VisibleInCurrentVisibilityState) props[BlockProps.Dynamic(d.PropertyName)] = Format(d.Value);
                 }
             }
-            catch (ac.Runtime.Exception) { }
+            catch (Autodesk.AutoCAD.Runtime.Exception) { }
         }
         return new BlockItem(name, props, mult);
     }

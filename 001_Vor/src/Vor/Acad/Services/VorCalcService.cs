@@ -44,7 +44,7 @@ internal sealed class Collected
     {
         // Blocks bypass both dictionaries, ignoring suspiciousOnly; null tags are dropped and
         // duplicates removed.
-        if (key.Kind == SourceKind.Block)
+        if (key.Kind == SourceKind.Blocks)
             return Takeoff.Matching(key).Select(b => b.Tag is ObjectId id ? id : ObjectId.Null)
                 .Where(id => !id.IsNull).Distinct().ToList();
         var d = suspiciousOnly ? Suspicious : Objects;

@@ -696,15 +696,4 @@ namespace Vor.Acad.UI
         /// </summary>
         public Rect MakeVisible(Visual visual, Rect rectangle) => rectangle;
     }
-
-    public sealed class CellEventArgs : EventArgs
-    {
-        public int Row { get; }
-        public int Col { get; }
-        /// <summary>
-        /// Null when the event comes from selection.
-        /// </summary>
-        public SourceDrag Drag { get; }   // non-null for a chip drop
-        public CellEventArgs(int r, int c, SourceDrag d) { Row = r; Col = c; Drag = d; }
-    }
 }

@@ -142,7 +142,7 @@ public sealed class LayerRow : SourceItem
     public string CountText => Count.ToString("N0", VorViewModel.Ru) + " об.";
     public string TotalText => VorViewModel.Num(Total, 2) + " " + Key.Unit;
 
-    public string WarningText => Key.Kind == SourceKind.HatchArea
+    public string WarningText => Key.Kind == SourceKind.Hatch
         ? $"Штриховок, площадь которых AutoCAD не смог вычислить: {Suspicious}. Они посчитаны как 0 — проверьте их (правая кнопка → «Показать сомнительные»)."
         : $"Контуров с самопересечением или ошибкой площади: {Suspicious}. Площадь таких контуров может быть неверной — проверьте их (правая кнопка → «Показать сомнительные»).";
 }
@@ -283,7 +283,7 @@ public sealed class SourceRow
     public bool Missing { get; }
     public string ValueText => Missing
         ? "нет в чертеже"
-        : VorViewModel.Num(Value, Key.Kind == SourceKind.Count ? 0 : 2) + " " + Key.Unit;
+        : VorViewModel.Num(Value, Key.Kind == SourceKind.Blocks ? 0 : 2) + " " + Key.Unit;
 }
 
 /// <summary>Пункт раскрывающегося списка единиц в форме каталога.</summary>

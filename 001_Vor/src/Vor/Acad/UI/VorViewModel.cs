@@ -522,7 +522,7 @@ public sealed class VorViewModel : ObservableObject
         var live = _bound.Where(b => b.State != BindingState.Lost).ToList();
         var own = live.Where(b => b.Binding.Sources.Contains(item.Key)).ToList();
         List<BoundCell>? beyond = null;
-        if (item.Key.Kind == SourceKind.Block)
+        if (item.Key.Kind == SourceKind.Blocks)
             beyond = live.Where(b => !own.Contains(b)
                 && b.Binding.Sources.Any(k => IsNarrower(k, item.Key))).ToList();
         item.SetUsage(own, beyond, _sheetName);
@@ -530,7 +530,7 @@ public sealed class VorViewModel : ObservableObject
 
     /// <summary>k — объём того же блока, суженный дополнительными условиями.</summary>
     private static bool IsNarrower(SourceKey k, SourceKey key) =>
-        k.Kind == SourceKind.Block
+        k.Kind == SourceKind.Blocks
         && string.Equals(k.Name, key.Name, StringComparison.OrdinalIgnoreCase)
         && k.Filter.Count > key.Filter.Count
         && key.Filter.All(p => k.Filter.Contains(p));

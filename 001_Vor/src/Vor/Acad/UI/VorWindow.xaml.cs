@@ -167,6 +167,15 @@ public partial class VorWindow : Window
         DragDrop.DoDragDrop(from, data, DragDropEffects.Copy);
     }
 
+    /// <summary>The nearest visual ancestor of type T (the element itself included), or null.</summary>
+    private static T? Ancestor<T>(DependencyObject? d) where T : DependencyObject
+    {
+        while (d != null && d is not T)
+            d = d is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D
+                ? System.Windows.Media.VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
+        return d as T;
+    }
+
     private void BindingDoubleClick(object sender, MouseButtonEventArgs e)
     {
         if (BindingList.SelectedItem is BindingRow row) Vm.GoToCommand.Execute(row);
