@@ -79,7 +79,7 @@ public abstract class DBObject : IDisposable
 
 public class DBObjectCollection : List<DBObject> { }
 
-public enum OpenMode { ForRead, ForWrite, ForNotify }
+public enum OpenMode { ForRead, ForWrite }
 
 public sealed class TransactionManager
 {

@@ -1,11 +1,10 @@
 // Stand-in for the AutoCAD .NET API (Autodesk.AutoCAD.Runtime): the exception AutoCAD throws and its status codes.
 namespace Autodesk.AutoCAD.Runtime;
 
-public enum ErrorStatus { OK, NotApplicable, InvalidInput, NullObjectId, KeyNotFound, DuplicateKey, WasErased, NotInDatabase, AlreadyInDb, InvalidExtents }
+public enum ErrorStatus { NotApplicable, InvalidInput, NullObjectId, KeyNotFound, DuplicateKey, WasErased, NotInDatabase, AlreadyInDb, InvalidExtents }
 
 public class Exception : System.Exception
 {
-    public Exception(ErrorStatus errorStatus) : this(errorStatus, errorStatus.ToString()) { }
-    public Exception(ErrorStatus errorStatus, string message) : base(message) => ErrorStatus = errorStatus;
+    public Exception(ErrorStatus errorStatus) : base(errorStatus.ToString()) => ErrorStatus = errorStatus;
     public ErrorStatus ErrorStatus { get; }
 }

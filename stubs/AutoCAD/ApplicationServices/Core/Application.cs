@@ -5,7 +5,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core;
 
 public static class Application
 {
-    /// <summary>A small in-memory table: INSUNITS 4 (millimetres), COLORTHEME 0 (dark), as in a new metric drawing.</summary>
+    /// <summary>A small fixed table: INSUNITS 4 (millimetres), COLORTHEME 0 (dark), as in a new metric drawing.</summary>
     private static readonly Dictionary<string, object> Variables = new(StringComparer.OrdinalIgnoreCase)
     {
         ["INSUNITS"] = (short)4,
@@ -16,15 +16,10 @@ public static class Application
 
     public static Window MainWindow { get; } = new();
 
-    public static event EventHandler<SystemVariableChangedEventArgs>? SystemVariableChanged;
+    /// <summary>Nothing here changes a system variable, so this never fires.</summary>
+    public static event EventHandler<SystemVariableChangedEventArgs>? SystemVariableChanged { add { } remove { } }
 
     public static object GetSystemVariable(string name) => Variables[name];
-
-    public static void SetSystemVariable(string name, object value)
-    {
-        Variables[name] = value;
-        SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name));
-    }
 
     public static void ShowModelessWindow(System.Windows.Window window) => window.Show();
 }
