@@ -348,8 +348,10 @@ namespace Vor.Acad.UI
             var ft = new FormattedText(text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
                                        Face(st), Math.Max(1, st.FontSize * PtToPx * _zoom),
                                        Brush(st.FontColor ?? "#000000"), dpi);
-            if (st.Underline) ft.SetTextDecorations(TextDecorations.Underline);
-            if (st.Strike) ft.SetTextDecorations(TextDecorations.Strikethrough);
+            var deco = new TextDecorationCollection();
+            if (st.Underline) deco.Add(TextDecorations.Underline);
+            if (st.Strike) deco.Add(TextDecorations.Strikethrough);
+            if (deco.Count > 0) ft.SetTextDecorations(deco);
 
             // With no explicit alignment, numbers go right, Booleans and errors are centred and
             // everything else goes left.
