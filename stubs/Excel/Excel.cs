@@ -1,5 +1,6 @@
 // Stand-in for the Excel interop assembly (Microsoft.Office.Interop.Excel): the interfaces and enums
-// ExcelBook calls, with nothing behind them. There is no COM here, so no object ever implements them.
+// ExcelBook calls, with nothing behind them. There is no COM here, so Excel never implements them;
+// the ExcelBook tests answer them with a proxy of their own.
 using System.Collections;
 
 namespace Microsoft.Office.Interop.Excel;

@@ -432,7 +432,9 @@ public sealed class ExcelBook : IDisposable
                 // Value2 returns cell errors as integers, so anything that is not a double, string
                 // or bool is typed "Error".
                 cell.Type = v == null ? null : v is double ? "Number" : v is string ? "String" : v is bool ? "Boolean" : "Error";
-                if (cell.Type == "String" && !cell.HasFormula) cell.Text = raw; // текст — без лишнего вызова COM
+                // The formula flag is still the old one here; FillTexts below overwrites the text
+                // of a string that a formula gives.
+                if (cell.Type == "String") cell.Text = raw; // текст — без лишнего вызова COM
                 changed.Add(cell);
             }
         // HasFormula — только по изменившимся ячейкам
