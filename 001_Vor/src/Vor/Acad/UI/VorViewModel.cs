@@ -54,8 +54,8 @@ public sealed class VorViewModel : ObservableObject
     public event Action<SourceKey, bool>? ShowRequested;
 
     /// <summary>Вопрос пользователю; по умолчанию — окно сообщения.</summary>
-    public Func<string, MessageBoxButton, MessageBoxImage, MessageBoxResult> Prompt { get; set; } =
-        (text, b, i) => MessageBox.Show(text, "ВОР в Excel", b, i);
+    public Func<string, MessageBoxButton, MessageBoxImage, MessageBoxResult, MessageBoxResult> Prompt { get; set; } =
+        (text, b, i, def) => MessageBox.Show(text, "ВОР в Excel", b, i, def);
 
     /// <summary>Причина отказа по лицензии; null — запись разрешена.</summary>
     public Func<string?> LicenseDenied { get; set; } = () => null;
@@ -442,20 +442,22 @@ public sealed class VorViewModel : ObservableObject
             return true;
         }
         catch (ExcelException ex) { CloseBook(); Ask(ex.Message, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning); Status = ex.Message; return false; }
-        catch (Exception ex) { CloseBook(); Ask("Не удалось открыть книгу: " + ex.Message, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error); return false; }
+        catch (Exception ex) { CloseBook(); Ask("Не удалось открыть книгу: " + ex.Message, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error); Status = "Не удалось открыть книгу: " + ex.Message; return false; }
         finally { Busy = false; }
     }
+
+    private const string EditedNotice = "Изменены в Excel вручную: ", LostNotice = "Удалены в Excel ячейки с привязками: ";
 
     /// <summary>Что изменилось в привязанных ячейках: вручную (можно заменить числом) и удалённые насовсем.</summary>
     private void AddStateNotices()
     {
         var edited = _bound.Where(b => b.State == BindingState.Edited || b.State == BindingState.Formula).ToList();
         if (edited.Count > 0)
-            Notices.Add("Изменены в Excel вручную: " + List(edited) +
+            Notices.Add(EditedNotice + List(edited) +
                         ". При обновлении из чертежа плагин спросит, заменять ли их.");
         var lost = _bound.Where(b => b.State == BindingState.Lost).ToList();
         if (lost.Count > 0)
-            Notices.Add("Удалены в Excel ячейки с привязками: " + List(lost) +
+            Notices.Add(LostNotice + List(lost) +
                         ". Их можно убрать из списка привязок.");
     }
 
@@ -690,7 +692,7 @@ public sealed class VorViewModel : ObservableObject
     private System.Windows.MessageBoxResult Ask(string text, System.Windows.MessageBoxButton b, System.Windows.MessageBoxImage i,
                                                 System.Windows.MessageBoxResult def = System.Windows.MessageBoxResult.None)
     {
-        return Prompt(text, b, i);
+        return Prompt(text, b, i, def);
     }
 
     private void AfterWrite()
@@ -753,7 +755,9 @@ public sealed class VorViewModel : ObservableObject
             foreach (var b in lost) _book.Unbind(b);
             RefreshBindings();
         }
-        Notices.Clear();                                              // старое состояние изменений уже неактуально
+        // старое состояние изменений уже неактуально
+        foreach (var old in Notices.Where(n => n.StartsWith(EditedNotice, StringComparison.Ordinal)
+                                               || n.StartsWith(LostNotice, StringComparison.Ordinal)).ToList()) Notices.Remove(old);
         AddStateNotices();
         OnPropertyChanged(nameof(HasNotices));
     }

@@ -27,8 +27,8 @@ public partial class VorWindow : Window
         Vm = vm;
         DataContext = vm;
 
-        vm.Prompt = (text, buttons, icon) =>
-            MessageBox.Show(this, text, "ВОР в Excel", buttons, icon);
+        vm.Prompt = (text, buttons, icon, def) =>
+            MessageBox.Show(this, text, "ВОР в Excel", buttons, icon, def);
         vm.PickFile = PickFile;
 
         vm.SheetChanged += () =>
