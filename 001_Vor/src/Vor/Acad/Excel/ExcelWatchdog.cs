@@ -30,6 +30,14 @@ namespace Vor.Acad.Excel
         readonly int _onlyPid;
         readonly Stopwatch _sw = Stopwatch.StartNew();
         /// <summary>
+        /// When the first dialog appeared; zero until then.
+        /// </summary>
+        TimeSpan _dialogAt;
+        /// <summary>
+        /// Taken by Dispose and by the end of a tick, so nothing is set or killed after Dispose.
+        /// </summary>
+        readonly object _gate = new();
+        /// <summary>
         /// Volatile so the loop sees Dispose without a lock.
         /// </summary>
         volatile bool _done;
@@ -80,6 +88,7 @@ namespace Vor.Acad.Excel
                         // Logs each window handle only once, but it is still raised on every tick.
                         if (shown.Add(w.hwnd))
                         {
+                            if (DialogTitle == null) _dialogAt = _sw.Elapsed;
                             DialogTitle = w.title;
                             ExcelLog.Write($"Excel показал окно «{w.title}» ({w.cls}) — выводим на передний план");
                         }
@@ -95,20 +104,26 @@ namespace Vor.Acad.Excel
                     }
                 }
 
-                LastDialog = active;
-
-                // DialogTitle is never reset, so after the first dialog the dialog limit applies
-                // for good. Both limits count from construction.
-                var limit = DialogTitle != null ? _dialogTimeout : _timeout;
-                if (_sw.Elapsed > limit)
+                lock (_gate)
                 {
-                    TimedOut = true;
-                    ExcelLog.Write($"Excel не ответил за {_sw.Elapsed.TotalSeconds:0} с — завершаем запущенный процесс Excel");
-                    // Kills only the processes matched on this tick. Failures are ignored, because
-                    // a process may already have exited. The loop then ends.
-                    foreach (var pid in pids)
-                        try { using var p = Process.GetProcessById(pid); p.Kill(); } catch (Exception) { }
-                    break;
+                    // Dispose may have run during this tick.
+                    if (_done) break;
+                    LastDialog = active;
+
+                    // DialogTitle is never reset, so after the first dialog the dialog limit applies
+                    // for good. The plain limit counts from construction, the dialog limit from the
+                    // first dialog.
+                    var limit = DialogTitle != null ? _dialogTimeout : _timeout;
+                    if (_sw.Elapsed - _dialogAt > limit)
+                    {
+                        TimedOut = true;
+                        ExcelLog.Write($"Excel не ответил за {_sw.Elapsed.TotalSeconds:0} с — завершаем запущенный процесс Excel");
+                        // Kills only the processes matched on this tick. Failures are ignored, because
+                        // a process may already have exited. The loop then ends.
+                        foreach (var pid in pids)
+                            try { using var p = Process.GetProcessById(pid); p.Kill(); } catch (Exception) { }
+                        break;
+                    }
                 }
             }
         }
@@ -160,8 +175,11 @@ namespace Vor.Acad.Excel
         public void Dispose()
         {
             // Does not join the thread; the loop ends within one poll.
-            _done = true;
-            LastDialog = null;
+            lock (_gate)
+            {
+                _done = true;
+                LastDialog = null;
+            }
         }
     }
 }

@@ -343,7 +343,9 @@ internal static partial class Collector
             foreach (ac.ObjectId id in br.AttributeCollection)
             {
                 if (tr.GetObject(id, ac.OpenMode.ForRead, false) is not ac.AttributeReference a) continue;
-                var val = a.IsMTextAttribute ? a.MTextAttribute.Text : a.TextString;
+                // MTextAttribute hands out a new MText each time; it is disposed here.
+                using var mt = a.IsMTextAttribute ? a.MTextAttribute : null;
+                var val = mt != null ? mt.Text : a.TextString;
                 props[BlockProps.Attribute(a.Tag)] = (val ?? "").Trim();
             }
         }
