@@ -442,7 +442,7 @@ public sealed class VorViewModel : ObservableObject
             return true;
         }
         catch (ExcelException ex) { CloseBook(); Ask(ex.Message, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning); Status = ex.Message; return false; }
-        catch (Exception ex) { CloseBook(); Ask("Не удалось открыть книгу: " + ex.Message, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error); Status = "Не удалось открыть книгу: " + ex.Message; return false; }
+        catch (Exception ex) { CloseBook(); var msg = "Не удалось открыть книгу: " + ex.Message; Ask(msg, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error); Status = msg; return false; }
         finally { Busy = false; }
     }
 
