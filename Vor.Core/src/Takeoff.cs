@@ -107,7 +107,7 @@ namespace Vor.Core
             var used = new HashSet<string>(key.Filter.Select(p => p.Key));
             return Matching(key).SelectMany(b => b.Props.Keys).Distinct()
                     .Where(k => !used.Contains(k))
-                    .OrderBy(k => k == "~" ? 2 : (k[0] == '@' ? 0 : 1)).ThenBy(k => k, NaturalComparer.Instance);
+                    .OrderBy(k => k == BlockProps.Layer ? 2 : (k[0] == '@' ? 0 : 1)).ThenBy(k => k, NaturalComparer.Instance);
         }
 
         /// <summary>Пункты выбранного источника по значению одного свойства (для шага «уточнить»).</summary>

@@ -49,7 +49,6 @@ internal sealed class Collected
                 .Where(id => !id.IsNull).Distinct().ToList();
         var d = suspiciousOnly ? Suspicious : Objects;
         // Unknown keys give a fresh empty list; known ones give the stored list, not a copy.
-        var found = d.TryGetValue((key.Kind, key.Name.ToUpperInvariant()), out var l) ? l : new List<ObjectId>();
-        return found;
+        return d.TryGetValue((key.Kind, key.Name.ToUpperInvariant()), out var l) ? l : new List<ObjectId>();
     }
 }

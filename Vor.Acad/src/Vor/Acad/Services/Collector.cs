@@ -25,7 +25,7 @@ internal static partial class Collector
 
         // Shared across the whole call, so each block definition's nested contents are expanded
         // once.
-        var nestedCache = new Dictionary<ac.ObjectId, List<(BlockItem Item, bool InFrozenLayer)>>();
+        var nestedCache = new Dictionary<ac.ObjectId, List<(BlockItem Item, bool OnLayer0)>>();
 
         foreach (var id in source)
         {
@@ -41,7 +41,7 @@ internal static partial class Collector
     }
 
     private static void Visit(ac.Entity e, ac.Transaction tr, CollectOptions o, Collected res,
-        Dictionary<ac.ObjectId, List<(BlockItem Item, bool InFrozenLayer)>> nestedCache)
+        Dictionary<ac.ObjectId, List<(BlockItem Item, bool OnLayer0)>> nestedCache)
     {
         var t = res.Takeoff;
         var layer = e.Layer;
@@ -254,7 +254,7 @@ internal static partial class Collector
     }
 
     private static void Block(ac.BlockReference br, ac.Transaction tr, CollectOptions o, Collected res,
-        Dictionary<ac.ObjectId, List<(BlockItem Item, bool InFrozenLayer)>> nestedCache)
+        Dictionary<ac.ObjectId, List<(BlockItem Item, bool OnLayer0)>> nestedCache)
     {
         var btr = tr.GetObject(br.BlockTableRecord, ac.OpenMode.ForRead) as ac.BlockTableRecord;
         if (btr == null || btr.IsFromExternalReference || btr.IsFromOverlayReference || btr.IsLayout) return;
@@ -264,8 +264,8 @@ internal static partial class Collector
         var bname = EffectiveName(br, tr);
         // For names starting with *, the reference itself isn't counted, but its contents always
         // are, even with nested collection off.
-        var frozen = bname.StartsWith("*");
-        if (!frozen)
+        var anonymous = bname.StartsWith("*");
+        if (!anonymous)
         {
             var item = Item(br, bname, tr, n, br.Layer);
             // Tag carries the top-level reference, so every item, nested ones included, points
@@ -273,17 +273,17 @@ internal static partial class Collector
             item.Tag = br.ObjectId;
             res.Takeoff.AddBlock(item);
         }
-        if (!o.Nested && !frozen) return;
+        if (!o.Nested && !anonymous) return;
         foreach (var (inner, innerLayer0) in Nested(btr, tr, nestedCache, 0))
         {
-            var spec = new Dictionary<string, string>(inner.Props.ToDictionary(p => p.Key, p => p.Value));
+            var spec = inner.Props.ToDictionary(p => p.Key, p => p.Value);
             // Items inserted on layer 0 take the layer of this reference.
-            if (innerLayer0) spec["~"] = br.Layer;
+            if (innerLayer0) spec[BlockProps.Layer] = br.Layer;
             res.Takeoff.AddBlock(new BlockItem(inner.Name, spec, inner.Multiplicity * n) { Tag = br.ObjectId });
         }
     }
 
-    private static List<(BlockItem Item, bool InFrozenLayer)> Nested(ac.BlockTableRecord btr, ac.Transaction tr,
+    private static List<(BlockItem Item, bool OnLayer0)> Nested(ac.BlockTableRecord btr, ac.Transaction tr,
         Dictionary<ac.ObjectId, List<(BlockItem, bool)>> cache, int depth)
     {
         // The list is cached before recursing, so a definition that contains itself gets the
@@ -303,15 +303,15 @@ internal static partial class Collector
             var innerName = EffectiveName(br, tr);
             // True when the reference is on layer 0, meaning its layer comes from the enclosing
             // reference.
-            var frozen = string.Equals(br.Layer, "0", StringComparison.OrdinalIgnoreCase);
-            if (!innerName.StartsWith("*")) result.Add((Item(br, innerName, tr, n, br.Layer), frozen));
-            foreach (var (deep, deepLayer) in Nested(inner, tr, cache, depth + 1))
+            var onLayer0 = string.Equals(br.Layer, "0", StringComparison.OrdinalIgnoreCase);
+            if (!innerName.StartsWith("*")) result.Add((Item(br, innerName, tr, n, br.Layer), onLayer0));
+            foreach (var (deep, deepLayer0) in Nested(inner, tr, cache, depth + 1))
             {
                 var spec = deep.Props.ToDictionary(p => p.Key, p => p.Value);
                 // A deeper layer-0 item takes this reference's layer, unless this one is on layer
                 // 0 too, in which case the flag passes up.
-                if (deepLayer && !frozen) spec["~"] = br.Layer;
-                result.Add((new BlockItem(deep.Name, spec, deep.Multiplicity * n), deepLayer && frozen));
+                if (deepLayer0 && !onLayer0) spec[BlockProps.Layer] = br.Layer;
+                result.Add((new BlockItem(deep.Name, spec, deep.Multiplicity * n), deepLayer0 && onLayer0));
             }
         }
         return result;
@@ -326,8 +326,8 @@ internal static partial class Collector
         try
         {
             if (br.IsDynamicBlock &&
-                tr.GetObject(br.DynamicBlockTableRecord, ac.OpenMode.ForRead) is ac.BlockTableRecord anon)
-                return anon.Name;
+                tr.GetObject(br.DynamicBlockTableRecord, ac.OpenMode.ForRead) is ac.BlockTableRecord definition)
+                return definition.Name;
         }
         catch (Autodesk.AutoCAD.Runtime.Exception) { }
         return br.Name;
@@ -335,9 +335,9 @@ internal static partial class Collector
 
     private static BlockItem Item(ac.BlockReference br, string name, ac.Transaction tr, int mult, string layer)
     {
-        // The "~" key holds the layer. Attribute values are trimmed, and a failure midway keeps
-        // whatever was read so far.
-        var props = new Dictionary<string, string>(StringComparer.Ordinal) { ["~"] = layer };
+        // The BlockProps.Layer key holds the layer. Attribute values are trimmed, and a failure
+        // midway keeps whatever was read so far.
+        var props = new Dictionary<string, string>(StringComparer.Ordinal) { [BlockProps.Layer] = layer };
         try
         {
             foreach (ac.ObjectId id in br.AttributeCollection)
