@@ -534,7 +534,7 @@ public sealed class ExcelBook : IDisposable
             try
             {
                 string name = n.Name;
-                if (name.StartsWith("PrilaRel_VOR_", StringComparison.OrdinalIgnoreCase))
+                if (name.StartsWith(Binding.NamePrefix, StringComparison.OrdinalIgnoreCase))
                     map[name] = (string)n.RefersTo;
             }
             catch (COMException) { /* недоступное имя пропускаем */ }
@@ -612,7 +612,7 @@ public sealed class ExcelBook : IDisposable
     {
         using var _ = new ComTimeout();
         // Only the first part in the plugin's namespace is read. No part gives null.
-        dynamic parts = Call<object>(() => ((dynamic)_wb!).CustomXMLParts.SelectByNamespace("urn:prilarel:vor:1"));
+        dynamic parts = Call<object>(() => ((dynamic)_wb!).CustomXMLParts.SelectByNamespace(BindingSet.Namespace));
         try
         {
             return Call<string?>(() => parts.Count > 0 ? (string?)parts[1].XML : null);
@@ -626,7 +626,7 @@ public sealed class ExcelBook : IDisposable
         Call(() =>
         {
             dynamic parts = ((dynamic)_wb!).CustomXMLParts;
-            dynamic byNs = parts.SelectByNamespace("urn:prilarel:vor:1");
+            dynamic byNs = parts.SelectByNamespace(BindingSet.Namespace);
             // The loop runs backward because the 1-based collection shrinks on each Delete. Every
             // part in the namespace goes, and a null or empty xml only removes them.
             for (int i = byNs.Count; i >= 1; i--) byNs[i].Delete();

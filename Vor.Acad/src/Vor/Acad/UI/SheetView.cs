@@ -589,7 +589,7 @@ namespace Vor.Acad.UI
             (int Row, int Col)? hit = null;
             // The drop target lights up only for a SourceDrag payload; anything else shows no
             // effect and no target cell.
-            if (e.Data.GetData("PrilaRel.Vor.Sources") is SourceDrag) hit = HitTest(e.GetPosition(this));
+            if (e.Data.GetData(SourceDrag.Format) is SourceDrag) hit = HitTest(e.GetPosition(this));
             e.Effects = hit != null ? DragDropEffects.Copy : DragDropEffects.None;
             e.Handled = true;
             // Redraws only when the hovered cell changes, not on every drag-over.
@@ -607,7 +607,7 @@ namespace Vor.Acad.UI
         protected override void OnDrop(DragEventArgs e)
         {
             base.OnDrop(e);
-            var drag = e.Data.GetData("PrilaRel.Vor.Sources") as SourceDrag;
+            var drag = e.Data.GetData(SourceDrag.Format) as SourceDrag;
             var hit = HitTest(e.GetPosition(this));
             // The drop highlight is cleared even when the drop is refused.
             _drop = null;

@@ -162,7 +162,7 @@ public partial class VorWindow : Window
         if (!Vm.HasBook) { Vm.Status = "Сначала откройте книгу Excel — кнопка «Открыть книгу Excel…» справа."; return; }
         // Sources travel under a custom format; the text form carries their titles joined by " +
         // ".
-        var data = new DataObject("PrilaRel.Vor.Sources", new SourceDrag(keys));
+        var data = new DataObject(SourceDrag.Format, new SourceDrag(keys));
         data.SetText(string.Join(" + ", keys.Select(k => k.Title)));
         DragDrop.DoDragDrop(from, data, DragDropEffects.Copy);
     }
