@@ -55,7 +55,7 @@ namespace Vor.Acad
                 Collect = (selection, nested, closed, visible, scale) => Collect(selection, nested, closed, visible, scale),
             };
             _vm.PickRequested += Pick;
-            _vm.ShowRequested += (key, suspicious) => RequestShow(key, suspicious);
+            _vm.ShowRequested += RequestShow;
             _vm.BookRemembered += Remember;
 
             _window = new UI.VorWindow(_vm);

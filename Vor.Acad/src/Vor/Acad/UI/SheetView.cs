@@ -258,7 +258,7 @@ namespace Vor.Acad.UI
             // visible window in page coordinates
             int c0 = Math.Max(0, Find0(_x, _offset.X / _zoom)), c1 = Find0(_x, (_offset.X + ps.Width) / _zoom);
             int r0 = Math.Max(0, Find0(_y, _offset.Y / _zoom)), r1 = Find0(_y, (_offset.Y + ps.Height) / _zoom);
-            int first = _sheet.FirstCol, firstRow = _sheet.FirstRow;
+            int firstCol = _sheet.FirstCol, firstRow = _sheet.FirstRow;
 
             // The body is clipped below and right of the headers. The headers are drawn last,
             // after the clip is popped, so they cover content scrolled underneath them.
@@ -284,7 +284,7 @@ namespace Vor.Acad.UI
                     // Owner maps every covered cell to its merge host, so a merge whose top-left
                     // lies above or left of the window is still found and drawn. The set makes
                     // sure each host is drawn only once however many of its cells are visible.
-                    var cell = _sheet.Owner(r + firstRow, c + first);
+                    var cell = _sheet.Owner(r + firstRow, c + firstCol);
                     if (cell == null || !shown.Add(cell)) continue;
                     var rect = CellRect(cell.Row, cell.Col);
                     var fill = cell.Style.Fill;
@@ -295,7 +295,7 @@ namespace Vor.Acad.UI
                     tops.Add((cell, rect));
                 }
             // text after every background has gone down, so a neighbour's fill never paints over it
-            foreach (var (cell, rect) in tops) DrawText(dc, cell, rect, dpi, c1 + first);
+            foreach (var (cell, rect) in tops) DrawText(dc, cell, rect, dpi, c1 + firstCol);
             foreach (var (cell, rect) in tops) DrawBorders(dc, cell.Style, rect);
             foreach (var (k, m) in _marks)
             {
@@ -447,7 +447,7 @@ namespace Vor.Acad.UI
 
         void DrawHeaders(DrawingContext dc, Size size, int c0, int c1, int r0, int r1, double dpi)
         {
-            int first = _sheet.FirstCol, firstRow = _sheet.FirstRow;
+            int firstCol = _sheet.FirstCol, firstRow = _sheet.FirstRow;
             dc.DrawRectangle(HeaderBg, null, new Rect(0, 0, size.Width, HeaderH));
             dc.DrawRectangle(HeaderBg, null, new Rect(0, 0, HeaderW, size.Height));
             var sel = _selected;
@@ -458,8 +458,8 @@ namespace Vor.Acad.UI
             {
                 double x1 = HeaderW + _x[c] * _zoom - _offset.X, x2 = HeaderW + _x[c + 1] * _zoom - _offset.X;
                 if (x2 - x1 <= 0) continue;
-                if (sel is { } s1 && s1.Col == c + first) dc.DrawRectangle(HeaderSel, null, new Rect(x1, 0, x2 - x1, HeaderH));
-                var ft = new FormattedText(CellRef.Column(c + first), CultureInfo.InvariantCulture,
+                if (sel is { } s1 && s1.Col == c + firstCol) dc.DrawRectangle(HeaderSel, null, new Rect(x1, 0, x2 - x1, HeaderH));
+                var ft = new FormattedText(CellRef.Column(c + firstCol), CultureInfo.InvariantCulture,
                                    FlowDirection.LeftToRight, HeaderFace, hsz, HeaderText, dpi);
                 if (ft.Width < x2 - x1) dc.DrawText(ft, new Point((x1 + x2 - ft.Width) / 2, (HeaderH - ft.Height) / 2));
                 dc.DrawLine(HeaderPen, new Point(Snap(x2), 0), new Point(Snap(x2), HeaderH));

@@ -164,7 +164,7 @@ public sealed class VorViewModel : ObservableObject
     }
 
     public IEnumerable<BlockNode> BlockList => string.IsNullOrWhiteSpace(_filter)
-        ? (IEnumerable<BlockNode>)BlockNodes
+        ? BlockNodes
         : BlockNodes.Where(b => b.Title.IndexOf(_filter.Trim(), StringComparison.OrdinalIgnoreCase) >= 0).ToList();
 
     /// <summary>Текущий список вкладки (слои или дерево блоков) с учётом фильтра пуст.</summary>
@@ -730,12 +730,12 @@ public sealed class VorViewModel : ObservableObject
         }
 
         // Distinct is needed because Outdated cells sit in both toWrite and outdated.
-        var inModel = toWrite.Concat(outdated).Distinct().Where(b => b.Missing.Count > 0).ToList();
-        if (inModel.Count > 0)
+        var withMissing = toWrite.Concat(outdated).Distinct().Where(b => b.Missing.Count > 0).ToList();
+        if (withMissing.Count > 0)
         {
-            var who = string.Join("; ", inModel
+            var absent = string.Join("; ", withMissing
                 .SelectMany(b => b.Missing).Distinct().Select(k => k.Title).Take(6));
-            var go = Ask("В текущем чертеже нет: " + who + ".\nВ ячейках " + List(inModel) +
+            var go = Ask("В текущем чертеже нет: " + absent + ".\nВ ячейках " + List(withMissing) +
                         " будет записано значение без них (0, если других источников нет). Продолжить?",
                 MessageBoxButton.YesNo, MessageBoxImage.Warning);
             // Any answer but «Да» drops only the cells with missing sources; the rest are still

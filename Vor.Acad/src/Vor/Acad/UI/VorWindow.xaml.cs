@@ -67,11 +67,11 @@ public partial class VorWindow : Window
 
     private void ShowHighlight(bool reveal)
     {
-        var (furniture, others) = Vm.Highlight();
-        SheetView.SetHighlight(furniture, reveal);
+        var (here, others) = Vm.Highlight();
+        SheetView.SetHighlight(here, reveal);
         // At most six other sheets are named: with nine, six names are followed by " и ещё 3".
         if (reveal && others.Count > 0)
-            Vm.Status = (furniture.Count > 0 ? "Также на других листах: " : "Данные на других листах: ")
+            Vm.Status = (here.Count > 0 ? "Также на других листах: " : "Данные на других листах: ")
                       + string.Join(", ", others.Take(6))
                       + (others.Count > 6 ? $" и ещё {others.Count - 6}" : "")
                       + ". Щёлкните адрес под строкой, чтобы перейти.";
